@@ -267,7 +267,7 @@ public class MultiCollectionCache<TItemKey, TCollectionKey, TItem>
     /// <summary>Attempts to remove a cached collection at the provided key.</summary>
     public bool TryRemoveCollection(TCollectionKey collectionKey)
     {
-        bool removedCollection = _collectionCache.TryRemove(collectionKey, out _);
+        bool removedCollection = _collectionCache.TryRemove(collectionKey, out List<TItem>? _);
         _EvictItemsOfCollection(collectionKey);
         return removedCollection;
     }
@@ -328,7 +328,7 @@ public class MultiCollectionCache<TItemKey, TCollectionKey, TItem>
         {
             if (EqualityComparer<TCollectionKey>.Default.Equals(collectionKey, kvp.Value))
             {
-                _itemCache.TryRemove(kvp.Key, out _);
+                _itemCache.TryRemove(kvp.Key, out TItem? _);
                 _itemToCollectionMap.TryRemove(kvp.Key, out _);
             }
         }

@@ -615,7 +615,7 @@ public class CollectionCache<TItemKey, TItem>
         List<TItem> cachedCollection =
             await this._collectionCache.GetOrAddAsync(
                     key: 0,
-                    getter: this._AuthoritativeCollectionGetter(getter, expiration),
+                    factoryAsync: this._AuthoritativeCollectionGetter(getter, expiration),
                     expiration: expiration,
                     errorExpiration: errorExpiration,
                     nullExpiration: nullExpiration,
@@ -648,7 +648,7 @@ public class CollectionCache<TItemKey, TItem>
         List<TItem> cachedCollection =
             await this._collectionCache.AddOrUpdateAsync(
                     key: 0,
-                    getter: this._AuthoritativeCollectionGetter(getter, expiration),
+                    factoryAsync: this._AuthoritativeCollectionGetter(getter, expiration),
                     expiration: expiration,
                     errorExpiration: errorExpiration,
                     nullExpiration: nullExpiration,
