@@ -13,6 +13,15 @@ public class MultiCollectionCache<TItemKey, TCollectionKey, TItem>
     private Func<TItem, TItemKey> GetItemKey;
     private Func<TItem, TCollectionKey> GetCollectionKeyFromItem;
 
+    public MultiCollectionCache(Func<TItem, TItemKey> getItemKey, Func<TItem, TCollectionKey> getCollectionKeyFromItem)
+    {
+        GetItemKey = getItemKey;
+        GetCollectionKeyFromItem = getCollectionKeyFromItem;
+        _itemCache = new Cache<TItemKey>();
+        _collectionCache = new Cache<TCollectionKey>();
+        _itemToCollectionMap = new ConcurrentDictionary<TItemKey, TCollectionKey>();
+    }
+
     public string? Name { get; set; }
 
     /// <summary>Defines the behavior of this cache when encountering a null item in a collection or provided item.</summary>

@@ -5,6 +5,11 @@ public class SingleItemCache<TItem>
 {
     private readonly Cache<int> _cache;
 
+    public SingleItemCache()
+    {
+        _cache = new Cache<int>();
+    }
+
     public string? Name { get; set; }
 
     /// <summary>The default expiration interval to use for null items when calling async methods where one is not provided.

@@ -76,6 +76,19 @@ public class CollectionCache<TItemKey, TItem>
     /// </summary>
     private readonly Cache<int> _collectionCache;
 
+    /// <summary>
+    /// Creates the cache.
+    /// </summary>
+    /// <param name="getItemKey">Used to get the keys for individual items being cached.</param>
+    public CollectionCache(Func<TItem, TItemKey> getItemKey)
+    {
+        this._getItemKey = getItemKey;
+
+        this._itemCache = new Cache<TItemKey>();
+
+        this._collectionCache = new Cache<int>();
+    }
+
     /// <inheritdoc cref="Cache{TKey}.DefaultNullExpiration"/>
     public TimeSpan? DefaultNullExpiration
     {

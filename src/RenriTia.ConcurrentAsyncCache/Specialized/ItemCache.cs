@@ -17,6 +17,11 @@ public class ItemCache<TItemKey, TItem>
 {
     private readonly Cache<TItemKey> _cache;
 
+    public ItemCache()
+    {
+        this._cache = new Cache<TItemKey>();
+    }
+
     public string Name { get; set; }
 
     public TimeSpan? DefaultNullExpiration
