@@ -366,7 +366,7 @@ namespace RenriTia.ConcurrentAsyncCache
                 return GetOrAddAsync(
                     key,
                     async _ => await Task.Run(factory),
-                    expiration: null,
+                    expiration: expiration,
                     errorExpiration: null,
                     nullExpiration: null,
                     getStaleIfExpired: null,
@@ -385,7 +385,7 @@ namespace RenriTia.ConcurrentAsyncCache
                 return GetOrAddAsync(
                     key,
                     async _ => await factoryAsync(),
-                    expiration: null,
+                    expiration: expiration,
                     errorExpiration: null,
                     nullExpiration: null,
                     getStaleIfExpired: null,

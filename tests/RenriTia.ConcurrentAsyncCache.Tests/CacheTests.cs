@@ -1,4 +1,5 @@
 using RenriTia.ConcurrentAsyncCache;
+using RenriTia.ConcurrentAsyncCache.Strategies;
 using Xunit;
 
 namespace RenriTia.ConcurrentAsyncCache.Tests;
@@ -248,4 +249,32 @@ public class CacheTests
         Assert.Equal((true, "v"), await read);
         await load;
     }
+
+#pragma warning disable CS0612 // the plain-factory overloads are obsolete but still served
+    [Fact]
+    public async Task PlainFactoriesHonourTheGivenExpiration()
+    {
+        var cache = new Cache<string>();
+        Assert.Equal("A", await cache.GetOrAddAsync("a", () => "A", Short));
+        Assert.Equal("B", await cache.GetOrAddAsync("b", () => Task.FromResult("B"), Short));
+        Assert.Equal("C", await cache.GetOrAddAsync("c", () => "C", Short, null, TimeSpan.FromSeconds(5)));
+        using var cts = new CancellationTokenSource();
+        Assert.Equal("D", await cache.GetOrAddAsync("d", () => Task.FromResult("D"), Short, cts.Token));
+
+        await PastShort();
+        foreach (var key in new[] { "a", "b", "c", "d" })
+        {
+            Assert.Equal(CacheEntryState.PopulatedExpired, cache.GetKeyState(key));
+        }
+    }
+
+    [Fact]
+    public async Task ThreadStrategyCancelsAFactoryThatOutlivesTheTimeout()
+    {
+        var cache = new Cache<string> { CancellationStrategy = new ThreadTaskRunStrategy() };
+
+        await Assert.ThrowsAsync<CacheOperationCancelledException>(() => cache.GetOrAddAsync("k", () => { Thread.Sleep(1000); return "late"; }, null, null, TimeSpan.FromMilliseconds(50)));
+        Assert.Equal("A", await cache.GetOrAddAsync("a", () => Task.FromResult("A"), null, null, TimeSpan.FromSeconds(5)));
+    }
+#pragma warning restore CS0612
 }
