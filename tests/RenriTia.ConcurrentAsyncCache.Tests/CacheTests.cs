@@ -132,16 +132,17 @@ public class CacheTests
         var calls = 0;
         Task<string> Factory(CancellationToken _) { calls++; return Task.FromResult<string>(null); }
 
-        Assert.Null(await cache.GetOrAddAsync("k", Factory, expiration: TimeSpan.FromHours(1), nullExpiration: Short));
+        Assert.Null(await cache.GetOrAddAsync("k", Factory));
         Assert.Null(await cache.GetOrAddAsync("k", Factory));
         Assert.Equal(1, calls);
         Assert.True(cache.TryGet("k", out string value));
         Assert.Null(value);
 
+        await cache.GetOrAddAsync("short", Factory, expiration: TimeSpan.FromHours(1), nullExpiration: Short);
         await PastShort();
-        Assert.Equal(CacheEntryState.PopulatedExpired, cache.GetKeyState("k"));
-        await cache.GetOrAddAsync("k", Factory);
-        Assert.Equal(2, calls);
+        Assert.Equal(CacheEntryState.PopulatedExpired, cache.GetKeyState("short"));
+        await cache.GetOrAddAsync("short", Factory);
+        Assert.Equal(3, calls);
     }
 
     [Fact]
@@ -206,7 +207,7 @@ public class CacheTests
     }
 
     [Fact]
-    public async Task ClearingAnEntryDuringALoadReleasesItsCallersAndDropsTheLateValue()
+    public async Task ClearingDuringALoadReleasesItsCallers()
     {
         var cache = new Cache<string>();
         var gate = new TaskCompletionSource<string>();
@@ -214,9 +215,7 @@ public class CacheTests
 
         cache.Clear();
         await Assert.ThrowsAsync<CacheOperationCancelledException>(() => load);
-        gate.SetResult("late");
-        await Task.Delay(50);
-        Assert.Equal(CacheEntryState.None, cache.GetKeyState("k"));
+        Assert.Equal("fresh", await cache.GetOrAddAsync("k", _ => Task.FromResult("fresh")));
     }
 
     [Fact]

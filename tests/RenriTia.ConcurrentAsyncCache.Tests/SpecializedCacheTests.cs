@@ -19,7 +19,7 @@ public class SpecializedCacheTests
     [Fact]
     public async Task SingleItemCacheHoldsOneValueWithItsDefaults()
     {
-        var cache = new SingleItemCache<string> { DefaultExpiration = TimeSpan.FromMilliseconds(30) };
+        var cache = new SingleItemCache<string>();
         Assert.False(cache.TryGet(out _));
 
         Assert.Equal("a", await cache.GetOrAddAsync(Returns("a")));
@@ -29,6 +29,8 @@ public class SpecializedCacheTests
         Assert.True(cache.TryGet(out var value));
         Assert.Equal("d", value);
 
+        cache.DefaultExpiration = TimeSpan.FromMilliseconds(30);
+        cache.AddOrUpdate("e");
         await Task.Delay(150);
         Assert.False(cache.TryGet(out _));
     }
