@@ -524,7 +524,9 @@ namespace RenriTia.ConcurrentAsyncCache
                     var waitingTask = Task.Delay(-1, waitSource.Token);
                     if (await Task.WhenAny(promise.Task, waitingTask) != promise.Task)
                     {
-                        throw new CacheOperationCancelledException($"Timed out waiting for the value for '{key}'.");
+                        return getStaleIfExpired.Value && _tryReadStale<TResult>(entry, out var staleOnTimeout)
+                                ? staleOnTimeout
+                                : throw new CacheOperationCancelledException($"Timed out waiting for the value for '{key}'.");
                     }
                     // the factory's own exceptions are observed by each waiter below
                     try { await promise.Task; } catch { }

@@ -175,6 +175,15 @@ public class CacheTests
         await PastShort();
         Assert.Equal("old", await cache.GetOrAddAsync("k", Fail, getStaleIfExpired: true));
 
+        // a caller waiting on another caller's reload gets the previous value when its timeout lapses
+        cache.AddOrUpdate("slow", "old", Short);
+        await PastShort();
+        var gate = new TaskCompletionSource<string>();
+        var reload = cache.GetOrAddAsync("slow", _ => gate.Task);
+        Assert.Equal("old", await cache.GetOrAddAsync("slow", Fail, getStaleIfExpired: true, timeout: TimeSpan.FromMilliseconds(50)));
+        gate.SetResult("new");
+        Assert.Equal("new", await reload);
+
         cache.AddOrUpdate("live", "old");
         await Assert.ThrowsAsync<CacheOperationFailedException>(() => cache.AddOrUpdateAsync("live", Fail));
         cache.AddOrUpdate("live", "old");
