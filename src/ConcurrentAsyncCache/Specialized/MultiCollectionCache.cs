@@ -264,6 +264,7 @@ public class MultiCollectionCache<TItemKey, TCollectionKey, TItem>
     public List<TItem> AddOrUpdateCollection(TCollectionKey collectionKey, IEnumerable<TItem> items, TimeSpan? expiration = null)
     {
         if (items is null) { throw new ArgumentNullException(nameof(items)); }
+        if (NullItemBehavior != NullItemBehavior.Remove && items.Any(item => item == null)) { throw new ArgumentException("Collection contains a null item.", nameof(items)); } // checked before the eviction, so a refused collection costs nothing
         _ = TryRemoveCollection(collectionKey); // Evict previous item mappings for this collection before adding back.
 
         // Process all the items first, then add the collection to the cache.
@@ -322,6 +323,7 @@ public class MultiCollectionCache<TItemKey, TCollectionKey, TItem>
         {
             List<TItem>? res = await getter(token);
             if (res == null) { return null; }
+            if (NullItemBehavior != NullItemBehavior.Remove && res.Any(item => item == null)) { throw new ArgumentException("Collection contains a null item.", nameof(res)); } // checked before the eviction
             _EvictItemsOfCollection(collectionKey);
             return ProcessCollection(res, expiration);
         };

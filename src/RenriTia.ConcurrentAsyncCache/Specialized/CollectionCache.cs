@@ -700,6 +700,10 @@ public class CollectionCache<TItemKey, TItem>
         if (items is null)
             throw new ArgumentNullException(nameof(items));
 
+        // a collection that is refused must not cost the cached items, so it is checked before they are discarded
+        if (this.NullItemBehavior != NullItemBehavior.Remove && items.Any(item => item is null))
+            throw new ArgumentException("Collection contains a null item.", nameof(items));
+
         // the given collection is authoritative, so previously cached items are discarded
         this._itemCache.Clear();
 
@@ -790,6 +794,10 @@ public class CollectionCache<TItemKey, TItem>
             if (collection is null)
                 // return as-is
                 return null;
+
+            // a collection that is refused must not cost the cached items, so it is checked before they are discarded
+            if (this.NullItemBehavior != NullItemBehavior.Remove && collection.Any(item => item is null))
+                throw new ArgumentException("Collection contains a null item.", nameof(collection));
 
             // the new collection is authoritative, so previously cached items are discarded
             this._itemCache.Clear();
