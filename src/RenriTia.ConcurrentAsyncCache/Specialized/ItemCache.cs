@@ -75,8 +75,8 @@ public class ItemCache<TItemKey, TItem>
     public IEnumerable<TItem> Items =>
         // Materialize keys first to avoid enumeration issues
         this._cache.Keys.ToList()
-            .Select(key => this._cache.TryGet(key, out TItem item) ? item : default)
-            .OfType<TItem>(); // filter out nulls, could have gotten removed
+            .SelectMany(key => this._cache.TryGet(key, out TItem item) ? new[] { item } : []) // skip keys that got removed or expired
+            .OfType<TItem>(); // filter out nulls
 
     public bool TryAdd(TItemKey key, TItem value, TimeSpan? expiration = null)
         => this._cache.TryAdd(key, value, expiration);
