@@ -50,13 +50,16 @@ public static class ThreadTask
         thread.IsBackground = true;
         thread.Start();
 
-        var timeoutTask = cancellationToken.HasValue
-            ? Task.Delay(timeout ?? TimeSpan.FromHours(24), cancellationToken.Value)
-            : Task.Delay(timeout ?? TimeSpan.FromHours(24));
+        // the delay is cancelled once the worker finishes, so its timer does not outlive the call
+        using var delayCancellation = cancellationToken.HasValue
+            ? CancellationTokenSource.CreateLinkedTokenSource(cancellationToken.Value)
+            : new CancellationTokenSource();
+        var timeoutTask = Task.Delay(timeout ?? TimeSpan.FromHours(24), delayCancellation.Token);
 
         var completedTask = await Task.WhenAny(tcs.Task, timeoutTask);
         if (completedTask == tcs.Task)
         {
+            delayCancellation.Cancel();
             return tcs.Task.Result;
         }
 
