@@ -521,7 +521,7 @@ namespace RenriTia.ConcurrentAsyncCache
             {
                 if (promise != null)
                 {
-                    var waitingTask = Task.Delay(-1, waitSource.Token);
+                    var waitingTask = Task.Delay(Timeout.Infinite, waitSource.Token);
                     if (await Task.WhenAny(promise.Task, waitingTask) != promise.Task)
                     {
                         return getStaleIfExpired.Value && _tryReadStale<TResult>(entry, out var staleOnTimeout)
