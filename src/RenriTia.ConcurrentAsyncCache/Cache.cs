@@ -516,12 +516,11 @@ namespace RenriTia.ConcurrentAsyncCache
 
             // Waits on the refresh already running, bounded by this caller's timeout and
             // cancellation token.
-            var waitSource = cancellationSource;
             try
             {
                 if (promise != null)
                 {
-                    var waitingTask = Task.Delay(Timeout.Infinite, waitSource.Token);
+                    var waitingTask = Task.Delay(Timeout.Infinite, cancellationSource.Token);
                     if (await Task.WhenAny(promise.Task, waitingTask) != promise.Task)
                     {
                         return getStaleIfExpired.Value && _tryReadStale<TResult>(entry, out var staleOnTimeout)
@@ -546,7 +545,7 @@ namespace RenriTia.ConcurrentAsyncCache
             }
             finally
             {
-                waitSource?.Dispose();
+                cancellationSource?.Dispose();
             }
         }
 
